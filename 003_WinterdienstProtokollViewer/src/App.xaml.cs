@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WinterdienstProtokoll.Viewer;
+
+public partial class App : Application
+{
+}

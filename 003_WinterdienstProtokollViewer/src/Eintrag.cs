@@ -1,0 +1,4 @@
+namespace WinterdienstProtokoll.Viewer;
+
+/// <summary>Eine berechnete Tageswertzeile.</summary>
+public sealed record Eintrag(string Bezeichnung, string Wert, string Farbe = "#111111");

@@ -1,0 +1,9 @@
+namespace WinterdienstProtokoll.Core.Guidance;
+
+/// Liefert die Karte für einen Kartenausschnitt.
+public interface IBasemapService
+{
+    /// <returns>Bilddaten des Kartenausschnitts.</returns>
+    Task<byte[]> GetMapAsync(MapExtent extent, int widthPx, int heightPx,
+        CancellationToken cancellationToken = default);
+}

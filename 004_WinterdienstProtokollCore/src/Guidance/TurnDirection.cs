@@ -1,0 +1,4 @@
+namespace WinterdienstProtokoll.Core.Guidance;
+
+/// Wendung an einer Nahtstelle des Einsatzplans.
+public enum TurnDirection { Straight, Left, Right }
