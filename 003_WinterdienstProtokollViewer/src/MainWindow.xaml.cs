@@ -392,8 +392,8 @@ public partial class MainWindow : Window
         // nicht am Freitext.
         var (symbol, farbe) = befund.Weight switch
         {
-            FindingWeight.None  => ("✓", GruenerLaber),
-            FindingWeight.Error => ("✕", "#B3261E"),
+            FindingWeight.Good  => ("✓", GruenerLaber),
+            FindingWeight.Bad   => ("✕", "#B3261E"),
             _                   => ("!", RoterLaber),
         };
 

@@ -103,7 +103,7 @@ public static class ProtocolSignature
         try
         {
             // The companion file is read before the protocol, so an I/O failure on either one is
-            // reported as Unreadable, never as Modified.
+            // reported as Unreadable, never as Tampered.
             fields = ReadFields(signaturePath);
             protocolBytes = File.ReadAllBytes(protocolPath);
         }
@@ -150,7 +150,7 @@ public static class ProtocolSignature
         try
         {
             using ECDsa ecdsa = ECDsa.Create();
-            // The key is taken from the companion file itself, so Intact only shows that the bytes
+            // The key is taken from the companion file itself, so Valid only shows that the bytes
             // match that key, not whose key it is.
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
 
@@ -162,7 +162,7 @@ public static class ProtocolSignature
 
             return new SignatureCheck
             {
-                Verdict = valid ? SignatureVerdict.Intact : SignatureVerdict.Modified,
+                Verdict = valid ? SignatureVerdict.Valid : SignatureVerdict.Tampered,
                 PublicKey = publicKey,
                 Device = device,
                 CreatedAt = createdAt,
@@ -174,7 +174,7 @@ public static class ProtocolSignature
         catch (Exception exception) when (exception is FormatException or CryptographicException)
         {
             // FormatException comes from bad Base64, CryptographicException from a malformed key
-            // or signature encoding; both count as damaged, not as Modified.
+            // or signature encoding; both count as damaged, not as Tampered.
             return new SignatureCheck
             {
                 Verdict = SignatureVerdict.Unreadable,

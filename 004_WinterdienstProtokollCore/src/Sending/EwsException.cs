@@ -8,6 +8,14 @@ namespace WinterdienstProtokoll.Core.Sending;
 /// </summary>
 public sealed class EwsException : Exception
 {
+    public EwsException(string operation, string? responseCode, string? messageText)
+        : base($"Exchange hat {operation} abgewiesen: {responseCode} — {messageText}")
+    {
+        Operation = operation;
+        ResponseCode = responseCode;
+        MessageText = messageText;
+    }
+
     /// <summary>Der Vorgang, den Exchange abgewiesen hat.</summary>
     public string Operation { get; }
 
