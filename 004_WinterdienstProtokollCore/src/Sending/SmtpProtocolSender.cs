@@ -461,15 +461,18 @@ public sealed class SmtpProtocolSender : IProtocolSender
         var body = new BodyBuilder { TextBody = BuildBody(protocol) };
 
         // Der Tresor stellt die Protokolldatei für den Anhang im Klartext bereit; nach dem
-        // Hinzufügen wird diese Kopie wieder freigegeben.
+        // Hinzufügen wird diese Kopie wieder freigegeben. Beide Anhänge gehen base64-kodiert
+        // hinaus, sonst würden Zeilenenden unterwegs zu CRLF und die Signatur passte nicht mehr.
         using (var anhang = ProtocolVault.Materialize(protocol.FilePath))
         {
-            body.Attachments.Add(anhang.Path, new ContentType("text", "csv"));
+            ((MimePart)body.Attachments.Add(anhang.Path, new ContentType("text", "csv")))
+                .ContentTransferEncoding = ContentEncoding.Base64;
         }
 
         if (ProtocolStorage.SignatureFor(protocol.FilePath) is { } signature)
         {
-            body.Attachments.Add(signature, new ContentType("text", "plain"));
+            ((MimePart)body.Attachments.Add(signature, new ContentType("text", "plain")))
+                .ContentTransferEncoding = ContentEncoding.Base64;
         }
 
         message.Body = body.ToMessageBody();
