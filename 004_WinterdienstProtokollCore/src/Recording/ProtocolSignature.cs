@@ -103,11 +103,12 @@ public static class ProtocolSignature
         try
         {
             // The companion file is read before the protocol, so an I/O failure on either one is
-            // reported as Unreadable, never as Tampered.
+            // reported as Unreadable, never as Tampered. A protected file is read through the vault,
+            // since the signature was made over its plain bytes before protection.
             fields = ReadFields(signaturePath);
-            protocolBytes = File.ReadAllBytes(protocolPath);
+            protocolBytes = ProtocolVault.ReadAllBytes(protocolPath);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             return new SignatureCheck
             {
