@@ -263,7 +263,7 @@ public sealed class SmtpProtocolSender : IProtocolSender
         }
     }
 
-    private static void Ensure(MailSettings settings)
+    internal static void Ensure(MailSettings settings)
     {
         var problem = settings.Validate();
 
