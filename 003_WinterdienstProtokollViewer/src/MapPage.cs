@@ -30,13 +30,20 @@ public static class MapPage
     {
         [Measures.Label(MeasureType.Raeumen)] = "#1565C0",
         [Measures.Label(MeasureType.Streuen)] = "#C62828",
-        [Measures.Label(MeasureType.RaeumenUndStreuen)] = "#6A1B9A",
+        [Measures.Label(MeasureType.RaeumenUndStreuen)] = "#00838F",
         [Measures.Label(MeasureType.Handstreuung)] = "#7B2D8E",
         [Measures.Label(MeasureType.Kontrollfahrt)] = "#2E7D32",
         [Measures.Label(MeasureType.Wegstrecke)] = "#8A8F98",
     };
 
     private const string Fremdfarbe = "#444444";
+
+    private static readonly Dictionary<string, string> Markenfarben = new()
+    {
+        [Beginn] = "#1B7F3B",
+        [Ende] = "#C62828",
+        [Ereignis] = "#B26A00",
+    };
 
     /// <summary>Die Seite, die das Fenster in eine Datei schreibt und in WebView2 zeigt.</summary>
     public static string Build(IReadOnlyList<ProtocolRow> rows)
@@ -59,20 +66,20 @@ public static class MapPage
 
             if (spur.Count > 0)
             {
-                Marke(svg, punkt(spur[0]), Beginn, "#1B7F3B", "Beginn " + Zeit(spur[0]));
-                Marke(svg, punkt(spur[^1]), Ende, "#C62828", "Ende " + Zeit(spur[^1]));
+                Marke(svg, punkt(spur[0]), Beginn, "Beginn " + Zeit(spur[0]));
+                Marke(svg, punkt(spur[^1]), Ende, "Ende " + Zeit(spur[^1]));
             }
 
             foreach (var zeile in ereignisse)
             {
-                Marke(svg, punkt(zeile), Ereignis, "#B26A00", Zeit(zeile) + " " + zeile.Incident);
+                Marke(svg, punkt(zeile), Ereignis, Zeit(zeile) + " " + zeile.Incident);
             }
         }
 
         var legende = new StringBuilder();
         foreach (var (symbol, text) in Legende(rows))
         {
-            var farbe = symbol == Spur ? Farbe(text) : "#2E2E33";
+            var farbe = symbol == Spur ? Farbe(text) : Markenfarben[symbol];
             legende.Append("<span><b style=\"color:").Append(farbe).Append("\">").Append(symbol)
                    .Append("</b> ").Append(Html(text)).Append("</span>\n");
         }
@@ -170,10 +177,10 @@ public static class MapPage
         };
     }
 
-    private static void Marke(StringBuilder svg, (double X, double Y) ort, string symbol, string farbe, string titel)
+    private static void Marke(StringBuilder svg, (double X, double Y) ort, string symbol, string titel)
     {
         svg.Append("<text class=\"marke\" x=\"").Append(Zahl(ort.X)).Append("\" y=\"").Append(Zahl(ort.Y))
-           .Append("\" fill=\"").Append(farbe)
+           .Append("\" fill=\"").Append(Markenfarben[symbol])
            .Append("\" font-size=\"22\" text-anchor=\"middle\" dominant-baseline=\"central\">")
            .Append(symbol).Append("<title>").Append(Html(titel)).Append("</title></text>\n");
     }

@@ -36,7 +36,7 @@ public sealed class MapPageTests : IDisposable
         var page = MapPage.Build(rows);
 
         var lines = Regex.Matches(page, "<polyline [^>]*stroke=\"(#[0-9A-F]{6})\"[^>]*points=\"([^\"]*)\"");
-        Assert.Equal([("#6A1B9A", 3), ("#1565C0", 3)],
+        Assert.Equal([("#00838F", 3), ("#1565C0", 3)],
             lines.Select(m => (m.Groups[1].Value, m.Groups[2].Value.Split(' ').Length)));
         Assert.Equal(["●", "■", "▲", "▲"], Regex.Matches(page, "class=\"marke\"[^>]*>(.)<").Select(m => m.Groups[1].Value));
         Assert.Contains("Baustelle &lt;Nord&gt;", page);
