@@ -78,4 +78,20 @@ public sealed class EwsTests : IDisposable
         Assert.Contains("„Senden als“", MailTransportSelector.Diagnose(settings, exception));
         Assert.Empty(Directory.GetDirectories(_folder["postfach"]));
     }
+
+    [Theory]
+    [InlineData("nothing listening")]
+    [InlineData("wrong path")]
+    public async Task UnreachableEndpointOrWrongAddress_IsDiagnosedAsSuch(string fault)
+    {
+        var settings = Settings() with
+        {
+            EwsUrl = fault == "wrong path" ? _server.Url.Replace("/EWS/", "/OWA/") : $"http://127.0.0.1:{Network.FreePort()}/EWS/Exchange.asmx",
+        };
+
+        var exception = await Assert.ThrowsAsync<HttpRequestException>(() => _selector.TestConnectionAsync(settings));
+
+        Assert.StartsWith("Der EWS-Endpunkt ist nicht erreichbar oder die Adresse stimmt nicht.",
+            MailTransportSelector.Diagnose(settings, exception));
+    }
 }
