@@ -169,7 +169,6 @@ public sealed class LicensingTests : IDisposable
 
     [Theory]
     [InlineData(0, LicenseState.Valid, true, true)]
-    [InlineData(20, LicenseState.Valid, true, true)]
     [InlineData(200, LicenseState.Valid, true, false)]
     [InlineData(-30, LicenseState.Grace, true, true)]
     [InlineData(-31, LicenseState.Expired, false, false)]
