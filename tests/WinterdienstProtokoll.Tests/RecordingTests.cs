@@ -181,6 +181,18 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public void ConditionsWithoutWeather_WriteAnEmptyWitterung_AndTheTourStillCompletes()
+    {
+        _session.Begin(Tour.Context(), _t);
+        _session.ChangeConditions(null, 0.5, _t.AddMinutes(1));
+        var path = _session.Complete(_t.AddMinutes(3))!;
+
+        Assert.Equal(_storage.OutboxDirectory, Path.GetDirectoryName(path));
+        var row = ProtocolReader.ReadAll(path).Single(r => r.Incident == "Witterung aktualisiert");
+        Assert.Equal(("", 0.5), (row.Weather, row.TemperatureCelsius));
+    }
+
+    [Fact]
     public void AMisTap_IsDiscarded_ALongerEmptyRecordingIsKept()
     {
         _session.Begin(Tour.Context(), _t);

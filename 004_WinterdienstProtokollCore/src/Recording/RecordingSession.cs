@@ -565,8 +565,8 @@ public sealed class RecordingSession(ProtocolStorage storage)
 
             CloseStandstill(at);
             // No Normalized() here, unlike the grit and measure paths; the weather values go in as
-            // given.
-            _context = _context with { Weather = weather, TemperatureCelsius = temperatureCelsius };
+            // given, except that no weather is kept as "" (nicht erklärt), as ChangeRoadState does.
+            _context = _context with { Weather = weather ?? string.Empty, TemperatureCelsius = temperatureCelsius };
             WriteRow(at, "Witterung aktualisiert");
         }
 
