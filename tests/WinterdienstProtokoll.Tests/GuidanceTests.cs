@@ -77,6 +77,20 @@ public sealed class GuidanceTests : IDisposable
     }
 
     [Fact]
+    public void Guidance_MeasuresTheDistanceToTheLine_NotToItsPoints()
+    {
+        var line = RouteGeometry.FromProtocol("F3", "", RecordedRows());
+
+        var midway = RouteGuidance.For(line, new GeoPoint(Lat + 0.0015, Lon));
+        Assert.True(midway.IsOnRoute);
+        Assert.Equal(0, midway.OffRouteMeters, 1);
+
+        var beside = RouteGuidance.For(line, new GeoPoint(Lat + 0.0015, Lon - 0.001344));
+        Assert.False(beside.IsOnRoute);
+        Assert.Equal("100 m neben der Strecke", beside.Describe());
+    }
+
+    [Fact]
     public void Guidance_TellsALeftTurnFromARightOne()
     {
         var line = new RouteGeometry

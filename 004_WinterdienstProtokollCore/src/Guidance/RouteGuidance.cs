@@ -4,7 +4,7 @@ namespace WinterdienstProtokoll.Core.Guidance;
 /// Guidance computed while driving: where does the position stand relative to the standing route,
 /// how much of it is done, and where is the next marked turn.
 ///
-/// Pure geometry over the line of a <see cref="RouteGeometry"/>. <see cref="RouteGeometry.NearestTo"/>
+/// Pure geometry over the line of a <see cref="RouteGeometry"/>. The distance to its nearest segment
 /// answers "how far off the line", not "which way to go"; this adds the second dimension: along the
 /// route or across it.
 /// </summary>
@@ -32,10 +32,14 @@ public static class RouteGuidance
             return new GuidanceState();
 
         var points = route.Points;
-        (int nearest, double offRoute) = route.NearestTo(position.Value);
+        int nearest = route.NearestTo(position.Value).Index;
         // Kept as a guard even though IsEmpty already ensures at least two points.
         if (nearest < 0)
             return new GuidanceState();
+        // Off the line is measured to its nearest segment: a simplified line keeps only the ends
+        // of a straight stretch, so the nearest point can be far away on the road itself.
+        double offRoute = Enumerable.Range(1, points.Count - 1)
+            .Min(i => RouteGeometry.AbstandZurLinie(position.Value, points[i - 1], points[i]));
 
         // Distance travelled so far: up to the nearest point, everything else is left.
         double done = 0;
