@@ -33,7 +33,7 @@ public static class DeviceRegistry
         var schluessel = publicKeySpkiBase64.Trim();
         if (schluessel.Length == 0) return;
 
-        var geraete = Lies();
+        var geraete = Lies(fehlerWeitergeben: true);
         geraete[schluessel] = Sauber(name);
 
         Directory.CreateDirectory(Ordner);
@@ -56,7 +56,7 @@ public static class DeviceRegistry
         File.WriteAllText(Datei, inhalt.ToString(), new UTF8Encoding(false));
     }
 
-    private static Dictionary<string, string> Lies()
+    private static Dictionary<string, string> Lies(bool fehlerWeitergeben = false)
     {
         var geraete = new Dictionary<string, string>(StringComparer.Ordinal);
         if (!File.Exists(Datei)) return geraete;
@@ -76,17 +76,21 @@ public static class DeviceRegistry
                 geraete[zeile[(trenner + 1)..].Trim()] = zeile[..trenner].Trim();
             }
         }
-        catch (IOException)
+        catch (IOException) when (!fehlerWeitergeben)
         {
-            // Unlesbare Datei heißt keine Zuordnung — ersetzen, weil sonst nie wieder gemerkt würde
+            // Unlesbare Datei heißt beim Nachschlagen keine Zuordnung. Merke bricht dagegen ab,
+            // statt die Liste mit nur dem neuen Eintrag zu überschreiben.
         }
         return geraete;
     }
 
     /// <summary>
     /// '=' is replaced because the first '=' on a line separates name from key. Line breaks would
-    /// split one entry into two lines.
+    /// split one entry into two lines. A leading '#' would make the line a comment.
     /// </summary>
     private static string Sauber(string wert)
-        => wert.Replace('\r', ' ').Replace('\n', ' ').Replace('=', '-').Trim();
+    {
+        var sauber = wert.Replace('\r', ' ').Replace('\n', ' ').Replace('=', '-').Trim();
+        return sauber.StartsWith('#') ? "-" + sauber[1..] : sauber;
+    }
 }

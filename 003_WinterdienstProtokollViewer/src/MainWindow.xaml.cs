@@ -20,7 +20,7 @@ public partial class MainWindow : Window
 {
     private static readonly CultureInfo Deutsch = CultureInfo.GetCultureInfo("de-DE");
     private static readonly TimeSpan Taktluecke = TimeSpan.FromSeconds(30);
-    private static readonly string KartenDatei = Path.Combine(Path.GetTempPath(), "streckenprotokoll-karte.html");
+    private static readonly string KartenDatei = Path.Combine(Path.GetTempPath(), $"streckenprotokoll-karte-{Environment.ProcessId}.html");
 
     private const string GruenerLaber = "#1B7F3B";
     private const string RoterLaber = "#B26A00";
@@ -585,10 +585,15 @@ public partial class MainWindow : Window
             var benutzerdaten = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Streckenprotokoll", "WebView2");
 
-            var umgebung = await CoreWebView2Environment.CreateAsync(userDataFolder: benutzerdaten);
-            await Karte.EnsureCoreWebView2Async(umgebung);
+            // Die Umgebung nimmt das Steuerelement nur einmal an; ab dem zweiten Protokoll ist es
+            // schon bereit.
+            if (Karte.CoreWebView2 is null)
+            {
+                var umgebung = await CoreWebView2Environment.CreateAsync(userDataFolder: benutzerdaten);
+                await Karte.EnsureCoreWebView2Async(umgebung);
+            }
 
-            // All windows share one fixed temp file, which is overwritten on every open.
+            // Each viewer process has its own temp file, which is overwritten on every open.
             // Navigating to it shows the most recently written map.
             await File.WriteAllTextAsync(KartenDatei, MapPage.Build(zeilen), Encoding.UTF8);
             Karte.CoreWebView2.Navigate(new Uri(KartenDatei).AbsoluteUri);

@@ -53,6 +53,11 @@ public sealed class GuidanceTests : IDisposable
         Assert.Equal(line.Points, stored.Points);
         Assert.Equal("B17F14.strecke", RouteGeometry.FileNameFor("B17/F14"));
         Assert.Null(RouteGeometry.Parse("48.1|11.5\n"));
+
+        // After a gap of more than 300 m the line goes on from the next reading that fits.
+        ProtocolRow[] gap = [new() { Latitude = Lat, Longitude = Lon }, new() { Latitude = Lat + 0.004, Longitude = Lon },
+            new() { Latitude = Lat + 0.005, Longitude = Lon }];
+        Assert.Equal(556, RouteGeometry.FromProtocol("F3", "", gap).LengthMeters, 0);
     }
 
     [Fact]

@@ -128,7 +128,7 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal("GLÄTTE", Assert.Single(snapshot.WinterAlerts).Event);
         Assert.Equal("Reifglätte", snapshot.SuggestedWeather);
         Assert.Equal(["Reifglätte möglich — Taupunkt dicht an der Lufttemperatur, auch ohne Niederschlag.",
-            "Verwehungen möglich — Böen bis 35 km/h bei Frost.", "Sichtweite unter 800 m."], snapshot.Hints);
+            "Verwehungen möglich — Böen bis 35 km/h bei Frost.", "Sichtweite nur 800 m."], snapshot.Hints);
     }
 
     [Theory]

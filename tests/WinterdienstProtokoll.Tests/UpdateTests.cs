@@ -146,6 +146,7 @@ public sealed class UpdateTests : IDisposable
     [Theory]
     [InlineData("apps/WinterdienstApp-1.2026.720.0600.apk", "1.2026.719.1200", UpdateState.Available)]
     [InlineData("apps/WinterdienstApp-1.2026.719.1200.apk", "1.2026.719.1200", UpdateState.UpToDate)]
+    [InlineData("apps/app-v1.2026.720.0600.apk", "1.2026.719.1200", UpdateState.Available)]
     [InlineData(@"apps\WinterdienstApp-1.2026.apk", "1.2026.719.1200", UpdateState.Unknown)]
     public void AppUpdateCheck_ComparesTheApkVersion(string apk, string own, UpdateState state)
     {

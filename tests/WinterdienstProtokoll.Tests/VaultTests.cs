@@ -93,10 +93,20 @@ public sealed class VaultTests : IDisposable
         File.WriteAllText(leftover, "x");
         ProtocolVault.CleanupMaterialized();
         first.Dispose();
+        first.Dispose();
 
         Assert.False(File.Exists(leftover));
         Assert.True(File.Exists(second.Path));
         second.Dispose();
         Assert.False(File.Exists(second.Path));
+
+        // A protocol of the same name in another folder gets a copy of its own.
+        var other = Path.Combine(Directory.CreateDirectory(_folder["andere"]).FullName, "tour.csv");
+        File.WriteAllText(other, "Zeitstempel;Fahrer\r\n");
+        ProtocolVault.Protect(other);
+        using var mine = ProtocolVault.Materialize(path);
+        using var theirs = ProtocolVault.Materialize(other);
+        Assert.Equal("Zeitstempel\r\n", File.ReadAllText(mine.Path));
+        Assert.Equal("tour.csv", Path.GetFileName(theirs.Path));
     }
 }

@@ -83,7 +83,7 @@ public sealed record RouteGeometry
     ///
     /// Every waypoint row with coordinates contributes, in order. Inaccurate readings are skipped, and
     /// a <b>sequence guard</b> accepts a vertex only if it lies within <see cref="PlausibleJumpMeters" />
-    /// of the one accepted before. The result is then simplified.
+    /// of the reading before. The result is then simplified.
     /// </summary>
     public static RouteGeometry FromProtocol(string code, string label,
         IEnumerable<ProtocolRow> rows, double toleranceMeters = 8)
@@ -112,13 +112,14 @@ public sealed record RouteGeometry
             var point = new GeoPoint(latitude, longitude);
             // A driving line has no single coordinate more than PlausibleJumpMeters from the one
             // before — accepting one would pull the line straight across to a distant measurement.
-            if (previous is { } last && last.DistanceTo(point) > PlausibleJumpMeters)
+            var jump = previous is { } last && last.DistanceTo(point) > PlausibleJumpMeters;
+            // Every reading moves the guard's reference, so after a gap the line goes on with the
+            // next reading that fits instead of rejecting all that follow.
+            previous = point;
+            if (jump)
                 continue;
 
-            // Recording the point as previous only here means rejected rows never move the guard's
-            // reference.
             points.Add(point);
-            previous = point;
         }
 
         // The result can still have fewer than two points; check IsEmpty before guiding along it.

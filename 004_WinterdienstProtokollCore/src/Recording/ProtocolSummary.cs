@@ -371,24 +371,38 @@ public static class ProtocolVault
     {
         public string Path { get; } = pfad;
 
+        // Ein zweites Dispose desselben Halters gibt nichts mehr frei.
+        int freigegeben;
+
         public void Dispose()
         {
             // A copy handed out more than once is only deleted when its last holder releases it;
             // for the protocol's own path nothing is ever deleted.
-            if (!eigenerPfad || !GibFrei(Path))
+            if (!eigenerPfad || Interlocked.Exchange(ref freigegeben, 1) == 1)
             {
                 return;
             }
 
-            try
+            // Freigeben und Löschen unter derselben Sperre, unter der SchreibeKopie eine neue Kopie
+            // ausgibt — sonst träfe das Löschen die Kopie eines neuen Halters.
+            lock (EigeneKopien)
             {
-                // A copy that cannot be deleted, for example because it is still open, is left for
-                // CleanupMaterialized.
-                File.Delete(Path);
-                return;
-            }
-            catch (System.IO.IOException)
-            {
+                if (!GibFrei(Path))
+                {
+                    return;
+                }
+
+                try
+                {
+                    // A copy that cannot be deleted, for example because it is still open, is left
+                    // for CleanupMaterialized.
+                    File.Delete(Path);
+                    System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(Path)!);
+                    return;
+                }
+                catch (System.IO.IOException)
+                {
+                }
             }
         }
     }
@@ -435,23 +449,26 @@ public static class ProtocolVault
     static string SchreibeKopie(string path)
     {
         // All copies share one folder under the root, so they can be found and cleaned up
-        // together.
-        string ordner = System.IO.Path.Combine(KlartextWurzel, KlartextOrdner);
-        System.IO.Directory.CreateDirectory(ordner);
+        // together. Inside it each protocol has a subfolder named after its full path, so two
+        // protocols with the same name in different folders get copies of their own.
+        string ordner = System.IO.Path.Combine(KlartextWurzel, KlartextOrdner, Convert.ToHexString(
+            System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(System.IO.Path.GetFullPath(path))))[..16]);
 
-        // The copy is named only after the protocol's file name, so two protocols with the same
-        // name in different folders share one copy and one count.
         string kopie = System.IO.Path.Combine(ordner, System.IO.Path.GetFileName(path));
         string schreiben = kopie + ".neu";
-        // Writing to a side file and then moving it means a reader of the copy's path never sees a
-        // half-written file.
-        System.IO.File.WriteAllBytes(schreiben, ReadAllBytes(path));
+        byte[] inhalt = ReadAllBytes(path);
 
-        System.IO.File.Move(schreiben, kopie, overwrite: true);
-
-        // Erst wenn die Kopie fertig ist, zählt sie als ausgegeben.
+        // Schreiben, Verschieben und Zählen unter einer Sperre: weder Dispose noch
+        // CleanupMaterialized löschen dazwischen, was gerade ausgegeben wird.
         lock (EigeneKopien)
         {
+            System.IO.Directory.CreateDirectory(ordner);
+            // Writing to a side file and then moving it means a reader of the copy's path never
+            // sees a half-written file.
+            System.IO.File.WriteAllBytes(schreiben, inhalt);
+
+            System.IO.File.Move(schreiben, kopie, overwrite: true);
+
             // Each handout raises the count by one, so every Klartext returned must be disposed
             // for the copy to be deleted.
             EigeneKopien[kopie] = EigeneKopien.TryGetValue(kopie, out int anzahl) ? anzahl + 1 : 1;
@@ -473,25 +490,25 @@ public static class ProtocolVault
 
         // Anything in the folder not counted here is deleted, including copies left by earlier
         // runs and leftover side files.
-        foreach (string kopie in System.IO.Directory.GetFiles(ordner))
+        foreach (string kopie in System.IO.Directory.GetFiles(ordner, "*", SearchOption.AllDirectories))
         {
-            // The lock is taken per file, so copies handed out during the loop are checked as it
-            // goes.
+            // The lock is taken per file and held until it is deleted, so copies handed out during
+            // the loop are checked as it goes.
             lock (EigeneKopien)
             {
                 if (EigeneKopien.ContainsKey(kopie))
                 {
                     continue;
                 }
-            }
 
-            try
-            {
-                // Failures to delete are ignored; the file stays until a later cleanup.
-                System.IO.File.Delete(kopie);
-            }
-            catch (Exception)
-            {
+                try
+                {
+                    // Failures to delete are ignored; the file stays until a later cleanup.
+                    System.IO.File.Delete(kopie);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }

@@ -36,17 +36,27 @@ public sealed class ProtocolWriter : IDisposable
         // FileMode.Create truncates an existing file of the same name; FileShare.Read lets a
         // viewer open the protocol while the tour is still writing it.
         var stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.Read);
-        // CSV rows end in CRLF.
-        var writer = new StreamWriter(stream, CsvProtocol.FileEncoding) { NewLine = "\r\n" };
-        // Column order here must match what CsvProtocol.FormatLine writes per row; 21 columns,
-        // separated by semicolons.
-        writer.Write("Zeitstempel;Fahrer;Fahrzeug;Strecke;Breitengrad;Laengengrad;Genauigkeit_m;Massnahme;Streugut;Menge_g_m2;Witterung;Temperatur_C;Ereignis;Schneehoehe_cm;Fahrbahnzustand;Handstreuung_Ort;Streckenbezeichnung;Protokollart;Geraet;Streckenklasse;Standzeit_Takte");
-        writer.Write("\r\n");
-        writer.Flush();
-        // Flushing the writer only hands bytes to the stream; flushToDisk forces them past the OS
-        // cache, so the header survives a power cut too.
-        stream.Flush(flushToDisk: true);
-        return new ProtocolWriter(filePath, stream, writer, 0);
+        try
+        {
+            // CSV rows end in CRLF.
+            var writer = new StreamWriter(stream, CsvProtocol.FileEncoding) { NewLine = "\r\n" };
+            // Column order here must match what CsvProtocol.FormatLine writes per row; 21 columns,
+            // separated by semicolons.
+            writer.Write("Zeitstempel;Fahrer;Fahrzeug;Strecke;Breitengrad;Laengengrad;Genauigkeit_m;Massnahme;Streugut;Menge_g_m2;Witterung;Temperatur_C;Ereignis;Schneehoehe_cm;Fahrbahnzustand;Handstreuung_Ort;Streckenbezeichnung;Protokollart;Geraet;Streckenklasse;Standzeit_Takte");
+            writer.Write("\r\n");
+            writer.Flush();
+            // Flushing the writer only hands bytes to the stream; flushToDisk forces them past the OS
+            // cache, so the header survives a power cut too.
+            stream.Flush(flushToDisk: true);
+            return new ProtocolWriter(filePath, stream, writer, 0);
+        }
+        catch
+        {
+            // If the header cannot be written, the handle is released instead of keeping the file
+            // locked.
+            stream.Dispose();
+            throw;
+        }
     }
 
     /// <summary>

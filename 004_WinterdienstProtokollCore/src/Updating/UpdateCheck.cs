@@ -116,10 +116,10 @@ public static class UpdateCheck
 
         // „app-v1.2026.719.1200" oder „WinterdienstApp-1.2026.…"
         int nachBinde = name.LastIndexOf('-');
-        // Only the text after the last hyphen is kept.
+        // Only the text after the last hyphen is kept, without a leading 'v'.
         if (nachBinde >= 0)
         {
-            name = name[(nachBinde + 1)..];
+            name = name[(nachBinde + 1)..].TrimStart('v');
         }
 
         string[] teile = name.Split('.');

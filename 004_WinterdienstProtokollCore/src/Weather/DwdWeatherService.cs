@@ -67,8 +67,8 @@ public sealed class DwdWeatherService : IWeatherService
         {
             // The calls run one after the other, so a cancellation or exception in the first means
             // the alerts are never requested.
-            var messung = await LiesAsync(BaseAddress + "/current_weather?" + query, abbruch.Token);
-            var warnungen = await LiesAsync(BaseAddress + "/alerts?" + query, abbruch.Token);
+            using var messung = await LiesAsync(BaseAddress + "/current_weather?" + query, abbruch.Token);
+            using var warnungen = await LiesAsync(BaseAddress + "/alerts?" + query, abbruch.Token);
             // A failed status on one call yields null for that part only, so a snapshot can still
             // be built from the other.
             return Zusammensetzen(messung, warnungen);
@@ -97,7 +97,7 @@ public sealed class DwdWeatherService : IWeatherService
         }
 
         var text = await antwort.Content.ReadAsStringAsync(cancellationToken);
-        // The caller receives the JsonDocument; Zusammensetzen reads it but does not dispose it.
+        // The caller receives the JsonDocument and disposes it; Zusammensetzen only reads it.
         return JsonDocument.Parse(text);
     }
 

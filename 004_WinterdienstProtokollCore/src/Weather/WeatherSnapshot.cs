@@ -137,7 +137,7 @@ public sealed record WeatherSnapshot
             {
                 // SuggestsFog needs a visibility strictly between 0 and 1000 m, so a reading of 0
                 // gives no hint.
-                hints.Add($"Sichtweite unter {VisibilityMeters:0} m.");
+                hints.Add($"Sichtweite nur {VisibilityMeters:0} m.");
             }
             return hints;
         }
