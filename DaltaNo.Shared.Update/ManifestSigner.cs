@@ -27,9 +27,9 @@ public static class ManifestSigner
             JsonSerializer.SerializeToUtf8Bytes(new Header(Algorithm, 1), JsonOptions));
         // The payload uses the same camelCase options that TryVerify uses to read it back.
         // Changing JsonOptions affects both sides.
-        var karte = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(manifest, JsonOptions));
+        var nutzlast = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(manifest, JsonOptions));
 
-        var eingabe = kopf + "." + karte;
+        var eingabe = kopf + "." + nutzlast;
         // P1363 gives a fixed 64-byte r‖s signature for P-256. Verification must use the same
         // format.
         var signatur = privateKey.SignData(
@@ -102,9 +102,9 @@ public static class ManifestSigner
     /// </summary>
     public static string HashFile(string path)
     {
-        using var gravitat = File.OpenRead(path);
+        using var datei = File.OpenRead(path);
         // The hex is lowercase so it matches the lowercased Sha256 in the offer.
-        return Convert.ToHexString(SHA256.HashData(gravitat)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(datei)).ToLowerInvariant();
     }
 
     /// <summary>
@@ -115,11 +115,11 @@ public static class ManifestSigner
 
     private static byte[] Base64UrlDecode(string value)
     {
-        var transport = value.Replace('-', '+').Replace('_', '/');
-        var rest = transport.Length % 4;
+        var base64 = value.Replace('-', '+').Replace('_', '/');
+        var rest = base64.Length % 4;
         // Padding is restored to a multiple of four. For example, a length of 10 gets two "=". A
         // remainder of 1 cannot be valid base64 and throws FormatException.
-        return Convert.FromBase64String(rest == 0 ? transport : transport.PadRight(transport.Length + (4 - rest), '='));
+        return Convert.FromBase64String(rest == 0 ? base64 : base64.PadRight(base64.Length + (4 - rest), '='));
     }
 
     /// <summary>Kompakt und in camelCase.</summary>

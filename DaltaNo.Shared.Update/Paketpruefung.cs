@@ -160,12 +160,12 @@ public static class Paketpruefung
         }
 
         // 2) Alles bis einschließlich des letzten Bindestrichs wegschneiden.
-        var kerbe = pfad.LastIndexOf('-');
-        if (kerbe >= 0)
+        var bindestrich = pfad.LastIndexOf('-');
+        if (bindestrich >= 0)
         {
             // After this cut, "app-2024.05.01.1230" yields "2024.05.01.1230". A hyphen inside the
             // version itself would cut the version apart.
-            pfad = pfad[(kerbe + 1)..];
+            pfad = pfad[(bindestrich + 1)..];
         }
 
         // 3) Genau vier Zahlenstellen.
