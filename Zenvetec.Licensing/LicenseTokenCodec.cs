@@ -47,13 +47,13 @@ public static class LicenseTokenCodec
 
         // The header is serialised from TokenHeader, so alg is always Algorithm. The kid and ver
         // given by the caller are written as they are.
-        var signed = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(
+        var header = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(
             new TokenHeader(Algorithm, keyId, version), JsonOptions));
         var body = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions));
 
-        // Signiert und geprüft wird die Eingabe `<signed>.<body>` (ASCII), nicht die rohen
+        // Signiert und geprüft wird die Eingabe `<header>.<body>` (ASCII), nicht die rohen
         // JSON-Bytes.
-        var signingInput = $"{signed}.{body}";
+        var signingInput = $"{header}.{body}";
         // The signature has a fixed R||S format, 64 bytes for P-256. TryVerify must use the same
         // format, or every signature fails.
         var sig = privateKey.SignData(
@@ -76,12 +76,12 @@ public static class LicenseTokenCodec
 
         // This matches the non-generic Encode step for step. A token made here verifies with
         // either TryVerify overload, provided the payload type matches.
-        var signed = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(
+        var header = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(
             new TokenHeader(Algorithm, keyId, version), JsonOptions));
         var body = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions));
 
-        // Signiert wird die Eingabe `<signed>.<body>` (ASCII), wie bei <see cref="Encode(LicensePayload, string, int, ECDsa)"/>.
-        var signingInput = $"{signed}.{body}";
+        // Signiert wird die Eingabe `<header>.<body>` (ASCII), wie bei <see cref="Encode(LicensePayload, string, int, ECDsa)"/>.
+        var signingInput = $"{header}.{body}";
         var sig = privateKey.SignData(
             Encoding.ASCII.GetBytes(signingInput),
             HashAlgorithmName.SHA256,
