@@ -61,27 +61,27 @@ public static class ProtocolReader
 
             rows.Add(new ProtocolRow
             {
-                Timestamp = ParseTimestamp(feld("Zeitstempel")),
-                Driver = getipptesFeld("Fahrer"),
-                Vehicle = getipptesFeld("Fahrzeug"),
-                Route = getipptesFeld("Strecke"),
-                Latitude = CsvProtocol.ParseNumber(feld("Breitengrad")),
-                Longitude = CsvProtocol.ParseNumber(feld("Laengengrad")),
-                AccuracyMeters = CsvProtocol.ParseNumber(feld("Genauigkeit_m")),
-                Measure = feld("Massnahme"),
-                GritType = feld("Streugut"),
-                GritAmountGramsPerSquareMeter = CsvProtocol.ParseNumber(feld("Menge_g_m2")),
-                Weather = feld("Witterung"),
-                TemperatureCelsius = CsvProtocol.ParseNumber(feld("Temperatur_C")),
-                Incident = getipptesFeld("Ereignis"),
-                SnowDepthCm = CsvProtocol.ParseNumber(feld("Schneehoehe_cm")),
-                RoadCondition = feld("Fahrbahnzustand"),
-                HandSpreadingLocation = getipptesFeld("Handstreuung_Ort"),
-                RouteLabel = getipptesFeld("Streckenbezeichnung"),
-                Kind = feld("Protokollart"),
-                Equipment = feld("Geraet"),
-                RouteClass = getipptesFeld("Streckenklasse"),
-                StandstillTicks = ParseCount(feld("Standzeit_Takte"))
+                Timestamp = ParseTimestamp(feld(CsvProtocol.ColumnName.Timestamp)),
+                Driver = getipptesFeld(CsvProtocol.ColumnName.Driver),
+                Vehicle = getipptesFeld(CsvProtocol.ColumnName.Vehicle),
+                Route = getipptesFeld(CsvProtocol.ColumnName.Route),
+                Latitude = CsvProtocol.ParseNumber(feld(CsvProtocol.ColumnName.Latitude)),
+                Longitude = CsvProtocol.ParseNumber(feld(CsvProtocol.ColumnName.Longitude)),
+                AccuracyMeters = CsvProtocol.ParseNumber(feld(CsvProtocol.ColumnName.Accuracy)),
+                Measure = feld(CsvProtocol.ColumnName.Measure),
+                GritType = feld(CsvProtocol.ColumnName.GritType),
+                GritAmountGramsPerSquareMeter = CsvProtocol.ParseNumber(feld(CsvProtocol.ColumnName.GritAmount)),
+                Weather = feld(CsvProtocol.ColumnName.Weather),
+                TemperatureCelsius = CsvProtocol.ParseNumber(feld(CsvProtocol.ColumnName.Temperature)),
+                Incident = getipptesFeld(CsvProtocol.ColumnName.Incident),
+                SnowDepthCm = CsvProtocol.ParseNumber(feld(CsvProtocol.ColumnName.SnowDepth)),
+                RoadCondition = feld(CsvProtocol.ColumnName.RoadCondition),
+                HandSpreadingLocation = getipptesFeld(CsvProtocol.ColumnName.HandSpreadingLocation),
+                RouteLabel = getipptesFeld(CsvProtocol.ColumnName.RouteLabel),
+                Kind = feld(CsvProtocol.ColumnName.Kind),
+                Equipment = feld(CsvProtocol.ColumnName.Equipment),
+                RouteClass = getipptesFeld(CsvProtocol.ColumnName.RouteClass),
+                StandstillTicks = ParseCount(feld(CsvProtocol.ColumnName.StandstillTicks))
             });
         }
         return rows;

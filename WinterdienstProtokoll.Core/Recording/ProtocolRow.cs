@@ -107,7 +107,7 @@ public sealed record ProtocolRow
     {
         // "kein Streugut" is matched exactly and case-sensitively; any other spelling is shown as
         // a grit type.
-        if (GritType.Length == 0 || GritType == "kein Streugut")
+        if (GritType.Length == 0 || GritType == GritTypes.None)
         {
             return string.Empty;
         }

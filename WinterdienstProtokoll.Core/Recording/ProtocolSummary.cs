@@ -198,7 +198,7 @@ public sealed record ProtocolSummary
         string kind = row.GritType;
         // Both an empty grit type and the literal "kein Streugut" mean nothing was spread, so
         // neither enters the list.
-        if (kind.Length == 0 || kind == "kein Streugut")
+        if (kind.Length == 0 || kind == GritTypes.None)
         {
             return;
         }

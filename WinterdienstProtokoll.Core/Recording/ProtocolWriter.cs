@@ -39,11 +39,11 @@ public sealed class ProtocolWriter : IDisposable
         try
         {
             // CSV rows end in CRLF.
-            var writer = new StreamWriter(stream, CsvProtocol.FileEncoding) { NewLine = "\r\n" };
+            var writer = new StreamWriter(stream, CsvProtocol.FileEncoding) { NewLine = CsvProtocol.NewLine };
             // Column order here must match what CsvProtocol.FormatLine writes per row; 21 columns,
             // separated by semicolons.
-            writer.Write("Zeitstempel;Fahrer;Fahrzeug;Strecke;Breitengrad;Laengengrad;Genauigkeit_m;Massnahme;Streugut;Menge_g_m2;Witterung;Temperatur_C;Ereignis;Schneehoehe_cm;Fahrbahnzustand;Handstreuung_Ort;Streckenbezeichnung;Protokollart;Geraet;Streckenklasse;Standzeit_Takte");
-            writer.Write("\r\n");
+            writer.Write(CsvProtocol.Header);
+            writer.Write(CsvProtocol.NewLine);
             writer.Flush();
             // Flushing the writer only hands bytes to the stream; flushToDisk forces them past the OS
             // cache, so the header survives a power cut too.
@@ -67,7 +67,7 @@ public sealed class ProtocolWriter : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
 
         _writer.Write(CsvProtocol.FormatLine(record));
-        _writer.Write("\r\n");
+        _writer.Write(CsvProtocol.NewLine);
         // Both flushes are needed in this order: writer into stream, then stream onto disk. Count
         // rises only after the row is committed.
         _writer.Flush();

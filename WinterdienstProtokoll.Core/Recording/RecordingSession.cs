@@ -54,7 +54,7 @@ public sealed class RecordingSession(ProtocolStorage storage)
     private DateTimeOffset? _fixReceivedAt;
     private bool _handSpreadingTracksPath;
     private MeasureType _measureBeforeHandSpreading;
-    private string _gritType = "kein Streugut";
+    private string _gritType = GritTypes.None;
     private double? _gritAmount;
     private DateTimeOffset? _handSpreadingStartedAt;
 

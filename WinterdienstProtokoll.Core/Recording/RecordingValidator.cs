@@ -71,7 +71,7 @@ public static class RecordingValidator
         if (Measures.Spreads(context.Measure))
         {
             // Compares against the same literal RecordingSession uses as its default grit.
-            if (string.IsNullOrWhiteSpace(context.GritType) || context.GritType == "kein Streugut")
+            if (string.IsNullOrWhiteSpace(context.GritType) || context.GritType == GritTypes.None)
             {
                 return "Beim Streuen muss das Streugut angegeben werden.";
             }

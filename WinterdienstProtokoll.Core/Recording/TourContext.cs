@@ -1,112 +1,243 @@
 namespace WinterdienstProtokoll.Core.Recording;
 
 /// <summary>
-/// German display labels for protocol kinds.
+/// The grit types of the protocol.
 /// </summary>
-public static class ProtocolKinds
+public static class GritTypes
 {
+    /// <summary>The default grit type, used when nothing was spread.</summary>
+    public const string None = "kein Streugut";
+
     /// <summary>
-    /// Returns an empty label for any kind not listed, rather than throwing.
+    /// Ordered grit-type list for the picker.
     /// </summary>
-    public static string Label(ProtocolKind kind) => kind switch
-    {
-        ProtocolKind.Winterdienst => nameof(ProtocolKind.Winterdienst),
-        ProtocolKind.Kontrollfahrt => nameof(ProtocolKind.Kontrollfahrt),
-        _ => string.Empty,
-    };
+    public static readonly IReadOnlyList<string> All =
+    [
+        None,
+        "Salz (trocken)",
+        "Feuchtsalz",
+        "Sole",
+        "Splitt",
+        "Sand",
+        "Granulat",
+    ];
 }
 
 /// <summary>
-/// The route/measure scheme of the Winterdienst protocol.
+/// The vehicle/equipment kinds of the protocol.
 /// </summary>
-public static class Measures
+public static class EquipmentKinds
 {
-    /// <summary>Ordered selection list for the activity picker.</summary>
-    public static readonly IReadOnlyList<MeasureType> All =
-    [
-        MeasureType.Kontrollfahrt,
-        MeasureType.Raeumen,
-        MeasureType.Streuen,
-        MeasureType.RaeumenUndStreuen,
-        MeasureType.Wegstrecke,
-        MeasureType.Handstreuung,
-    ];
+    /// <summary>The default equipment, used when nothing was mounted.</summary>
+    public const string None = "kein Aufbau";
 
-    /// <summary>Measures offered for a Winterdienst protocol.</summary>
-    public static readonly IReadOnlyList<MeasureType> Winterdienst =
+    /// <summary>
+    /// Ordered equipment list ("Art des Geräts/Aufbaus") for the picker.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All =
     [
-        MeasureType.Wegstrecke,
-        MeasureType.Raeumen,
-        MeasureType.Streuen,
-        MeasureType.RaeumenUndStreuen,
-        MeasureType.Handstreuung,
+        None,
+        "Streuer",
+        "Schneepflug",
+        "Schneepflug und Streuer",
+        "Seitenräumschild",
+        "Kehrmaschine",
+        "Handgerät",
     ];
+}
 
-    /// <summary>Measures offered for a control drive.</summary>
-    public static readonly IReadOnlyList<MeasureType> Leitung =
+/// <summary>
+/// Weather conditions of the protocol.
+/// </summary>
+public static class WeatherConditions
+{
+    /// <summary>
+    /// Ordered list of selectable weather conditions.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All =
     [
-        MeasureType.Wegstrecke,
-        MeasureType.Kontrollfahrt,
+        "trocken",
+        "bewölkt",
+        "Nebel",
+        "Schneefall",
+        "starker Schneefall",
+        "Schneeverwehungen",
+        "Schneeregen",
+        "Regen",
+        "gefrierender Regen (Blitzeis)",
+        "Reifglätte",
     ];
+}
 
-    /// <summary>German label of a measure.</summary>
-    public static string Label(MeasureType measure) => measure switch
+/// <summary>
+/// Road conditions of the protocol.
+/// </summary>
+public static class RoadConditions
+{
+    /// <summary>The unset road condition.</summary>
+    public const string None = "";
+
+    /// <summary>
+    /// Ordered list of selectable road conditions.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All =
+    [
+        "trocken",
+        "feucht",
+        "nass",
+        "Schneematsch",
+        "Schneedecke geschlossen",
+        "festgefahrene Schneedecke",
+        "überfrierende Nässe",
+        "Eisglätte",
+    ];
+}
+
+/// <summary>
+/// Quick-select locations for "Handstreuung" recordings.
+/// </summary>
+public static class HandSpreadingLocations
+{
+    /// <summary>Catch-all location.</summary>
+    public const string Other = "Sonstiges";
+
+    /// <summary>
+    /// Ordered quick-select locations for hand-spreading waypoints. <see cref="Other"/> is last.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All =
+    [
+        "Bushaltestelle",
+        "Treppe / Stufenanlage",
+        "Fußgängerüberweg",
+        "Straßeneinmündung",
+        "Zugang öffentliches Gebäude",
+        "Gehweg an Engstelle",
+        "Brücke / Unterführung",
+        Other,
+    ];
+}
+
+/// <summary>
+/// Quick-select reasons/comments for incidents ("Besonderheiten").
+/// </summary>
+public static class IncidentKinds
+{
+    /// <summary>
+    /// Catch-all reason.
+    /// </summary>
+    public const string Other = "Sonstiges";
+
+    /// <summary>
+    /// Ordered quick-select reasons. <see cref="Other"/> is last.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All =
+    [
+        "Falsch geparktes Fahrzeug — Durchfahrt blockiert",
+        "Baustelle — Abschnitt nicht befahrbar",
+        "Straße gesperrt",
+        "Abschnitt wegen Hindernis ausgelassen",
+        "Fahrzeugstörung",
+        "Streugut nachgefasst",
+        Other,
+    ];
+}
+
+/// <summary>
+/// The tour metadata of an Arbeitsprotokoll.
+/// </summary>
+public sealed record TourContext
+{
+    /// <summary>Driver(s) of the service.</summary>
+    public required string Driver { get; init; }
+
+    /// <summary>Vehicle of the service.</summary>
+    public required string Vehicle { get; init; }
+
+    /// <summary>Equipment/buildup of the vehicle, one of <see cref="EquipmentKinds.All"/>.</summary>
+    public string Equipment { get; init; } = string.Empty;
+
+    /// <summary>Route identifier of the service area.</summary>
+    public required string Route { get; init; }
+
+    /// <summary>Route label.</summary>
+    public string RouteLabel { get; init; } = string.Empty;
+
+    /// <summary>Road class of the route.</summary>
+    public string RouteClass { get; init; } = string.Empty;
+
+    /// <summary>Measure of the service, one of <see cref="MeasureType"/>.</summary>
+    public required MeasureType Measure { get; init; }
+
+    /// <summary>Grit type of the service, one of <see cref="GritTypes.All"/>; <see cref="GritTypes.None"/> when nothing was spread.</summary>
+    public string GritType { get; init; } = GritTypes.None;
+
+    /// <summary>Grit amount in grams per square meter; null when unknown or not spread.</summary>
+    public double? GritAmountGramsPerSquareMeter { get; init; }
+
+    /// <summary>Weather during the service, one of <see cref="WeatherConditions.All"/>.</summary>
+    public required string Weather { get; init; }
+
+    /// <summary>Temperature in degrees Celsius; null when not checked.</summary>
+    public double? TemperatureCelsius { get; init; }
+
+    /// <summary>Snow depth in centimeters; null when not checked.</summary>
+    public double? SnowDepthCm { get; init; }
+
+    /// <summary>Road condition during the service, one of <see cref="RoadConditions.All"/>; <see cref="RoadConditions.None"/> when unset.</summary>
+    public string RoadCondition { get; init; } = RoadConditions.None;
+
+    /// <summary>
+    /// Location of the current hand-spreading waypoint, one of
+    /// <see cref="HandSpreadingLocations.All"/>; empty outside such a deployment.
+    /// </summary>
+    public string HandSpreadingLocation { get; init; } = string.Empty;
+
+    /// <summary>Form kind of the protocol, see <see cref="ProtocolKinds"/>.</summary>
+    public ProtocolKind Kind { get; init; }
+
+    /// <summary>
+    /// Returns the context as persisted: whitespace trimmed and measure-dependent fields
+    /// cleared where they cannot apply (grit off a non-spreading measure, amount retained
+    /// only for measures that require one).
+    /// </summary>
+    public TourContext Normalized()
     {
-        MeasureType.Kontrollfahrt => nameof(MeasureType.Kontrollfahrt),
-        MeasureType.Raeumen => "Räumen",
-        MeasureType.Streuen => "Streuen",
-        MeasureType.RaeumenUndStreuen => "Räumen und Streuen",
-        MeasureType.Wegstrecke => nameof(MeasureType.Wegstrecke),
-        MeasureType.Handstreuung => "Handstreuung",
-        _ => "unbekannt",
-    };
-
-    /// <summary>Whether the measure spreads grit, i.e. a grit type and amount apply.</summary>
-    public static bool Spreads(MeasureType measure) => measure is
-        MeasureType.Streuen or MeasureType.RaeumenUndStreuen or MeasureType.Handstreuung;
-
-    /// <summary>Whether a route section counts as "gestreute Wegstrecke" in the driver's time record.</summary>
-    /// <remarks>
-    /// Spreading measures plus explicit Wegstrecke segments; Kontrollfahrt and Räumen do not
-    /// count.
-    /// </remarks>
-    public static bool StatesGrit(MeasureType measure) => measure is
-        MeasureType.Streuen or MeasureType.RaeumenUndStreuen
-        or MeasureType.Handstreuung or MeasureType.Wegstrecke;
-
-    /// <summary>Whether the measure carries a grit amount.</summary>
-    public static bool RequiresAmount(MeasureType measure) => measure is
-        MeasureType.Streuen or MeasureType.RaeumenUndStreuen;
-
-    /// <summary>Whether the measure records waypoints.</summary>
-    public static bool RecordsWaypoints(MeasureType measure) => measure != MeasureType.Wegstrecke;
-
-    /// <summary>Finds the measure whose label matches, ignoring case; null when none does.</summary>
-    public static MeasureType? FromLabel(string label)
-    {
-        // Searches only the measures in All, so a measure left out of that list can never be found
-        // by its label.
-        foreach (MeasureType measure in All)
+        // Every text field is trimmed except Weather, RoadCondition, GritType and
+        // HandSpreadingLocation. A field that is only whitespace becomes empty, not null.
+        TourContext normalized = this with
         {
-            // The match is ordinal and ignores case, so "räumen und streuen" finds
-            // RaeumenUndStreuen. Umlauts must still match, so "Raeumen" finds nothing. A null
-            // label never matches.
-            if (string.Equals(Label(measure), label, StringComparison.OrdinalIgnoreCase))
-            {
-                return measure;
-            }
+            Driver = Driver.Trim(),
+            Vehicle = Vehicle.Trim(),
+            Route = Route.Trim(),
+            RouteLabel = RouteLabel.Trim(),
+            Equipment = Equipment.Trim(),
+            RouteClass = RouteClass.Trim(),
+        };
+
+        // Any measure that does not spread grit has its grit type reset to GritTypes.None and its
+        // amount cleared. This includes Wegstrecke, even though StatesGrit counts Wegstrecke as
+        // gritted distance.
+        if (!Measures.Spreads(Measure))
+        {
+            // Both Kontrollfahrt with "Sole" and 20 g/m² and Räumen with "Splitt" end up saved as
+            // "kein Streugut" with no amount.
+            normalized = normalized with { GritType = GritTypes.None, GritAmountGramsPerSquareMeter = null };
         }
-        // Returns null both for a label that is unknown and for "unbekannt", the label Label gives
-        // to values outside the enum.
-        return null;
+        else if (!Measures.RequiresAmount(Measure))
+        {
+            // Handstreuung keeps its grit type but loses its amount, because only Streuen and
+            // RaeumenUndStreuen require an amount.
+            normalized = normalized with { GritAmountGramsPerSquareMeter = null };
+        }
+
+        // The hand-spreading location is kept only for Handstreuung. For every other measure it is
+        // saved as empty.
+        if (Measure != MeasureType.Handstreuung)
+        {
+            normalized = normalized with { HandSpreadingLocation = string.Empty };
+        }
+        // The returned copy leaves the original untouched, and calling Normalized again gives the
+        // same result.
+        return normalized;
     }
-
-    /// <summary>Whether waypoint recording may be paused during the measure.</summary>
-    public static bool MayPauseWaypoints(MeasureType measure) => measure is
-        MeasureType.Wegstrecke or MeasureType.Handstreuung;
-
-    /// <summary>Whether the measure treats the road surface.</summary>
-    public static bool Treats(MeasureType measure) => measure is
-        MeasureType.Raeumen or MeasureType.Streuen
-        or MeasureType.RaeumenUndStreuen or MeasureType.Handstreuung;
 }
