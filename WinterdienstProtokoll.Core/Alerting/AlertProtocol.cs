@@ -11,7 +11,7 @@ public static class AlertProtocol
     public const string Header = "Zeitstempel;Leiter;Liste;Name;Rolle;Rufnummer_verkuerzt;Ergebnis;Dauer_s;Versuch";
 
     public static string FileName(DateTimeOffset startedAt) =>
-        $"{"Alarmierung_"}{startedAt:yyyyMMdd_HHmm}{".csv"}";
+        $"{Recording.ProtocolFileName.AlertPrefix}{startedAt:yyyyMMdd_HHmm}{Recording.ProtocolFileName.Extension}";
 
     public static string Build(AlertRun run)
     {
@@ -50,7 +50,7 @@ public static class AlertProtocol
         foreach (var attempt in run.Attempts)
         {
             // Unrecorded attempts show a blank time placeholder of the same width.
-            builder.Append((attempt.CalledAt?.ToString("HH:mm") ?? "  :  "))
+            builder.Append(attempt.CalledAt?.ToString("HH:mm") ?? "  :  ")
                 .Append("  ").Append(attempt.Contact.Display)
                 .Append(" — ").Append(AlertAttempt.Label(attempt.Outcome));
             if (attempt.Round > 1) builder.Append(" (Versuch ").Append(attempt.Round).Append(')');

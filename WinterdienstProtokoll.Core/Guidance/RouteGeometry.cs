@@ -52,7 +52,7 @@ public sealed record RouteGeometry
     {
         // With no points there is no box; callers get two default points rather than an exception.
         if (Points.Count == 0)
-            return (default, default)!;
+            return (default, default);
         double south = Points.Min(p => p.Latitude), north = Points.Max(p => p.Latitude);
         double west = Points.Min(p => p.Longitude), east = Points.Max(p => p.Longitude);
         return (new GeoPoint(south, west), new GeoPoint(north, east));

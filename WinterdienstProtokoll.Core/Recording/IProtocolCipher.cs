@@ -10,5 +10,5 @@ public interface IProtocolCipher
     byte[] Protect(byte[] plain);
 
     /// Öffnet ein solches Protokoll wieder.
-    byte[] Unprotect(byte[] sealed_);
+    byte[] Unprotect(byte[] ciphertext);
 }

@@ -52,12 +52,12 @@ public sealed class OutboxDispatcher
                 // marked, and no report is returned.
                 cancellationToken.ThrowIfCancellationRequested();
 
-                ProtocolSummary adoc;
+                ProtocolSummary protocol;
                 try
                 {
                     // A file that cannot be read is counted as skipped and left in place, so it is
                     // listed again on every run.
-                    adoc = ProtocolSummary.Read(path);
+                    protocol = ProtocolSummary.Read(path);
                 }
                 catch (Exception)
                 {
@@ -68,7 +68,7 @@ public sealed class OutboxDispatcher
 
                 try
                 {
-                    await _sender.SendAsync(settings, adoc, cancellationToken).ConfigureAwait(false);
+                    await _sender.SendAsync(settings, protocol, cancellationToken).ConfigureAwait(false);
                     // Erst nach dem Erfolg wird die Datei als gesendet markiert. Scheitert schon das, bleibt ein gesendeter
                     // Vorgang im Ausgang und würde beim nächsten Durchlauf noch einmal rausgehen.
                     _storage.MarkAsSent(path);

@@ -404,7 +404,7 @@ public sealed class SmtpProtocolSender : IProtocolSender
     internal static string RedactSecrets(string transcript)
     {
         var result = new StringBuilder();
-        var beim = false;
+        var imAuth = false;
 
         foreach (var raw in transcript.Replace("\r\n", "\n").Split('\n'))
         {
@@ -412,7 +412,7 @@ public sealed class SmtpProtocolSender : IProtocolSender
 
             if (line.StartsWith("C: AUTH", StringComparison.OrdinalIgnoreCase))
             {
-                beim = true;
+                imAuth = true;
                 var woerter = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 var verfahren = woerter.Length > 2 ? woerter[2] : string.Empty;
                 result.AppendLine(("C: AUTH " + verfahren + " «geschwärzt»").Replace("  ", " "));
@@ -422,7 +422,7 @@ public sealed class SmtpProtocolSender : IProtocolSender
             // Die Fortsetzungszeile gehört zum Kommando und steht zwischen „C:“ und
             // dem nächsten „S:“ — ausgenommen das „S: 334“ des Servers, das die
             // Aufforderung zur Fortsetzung ist, nicht ihr Inhalt.
-            if (beim)
+            if (imAuth)
             {
                 if (line.StartsWith("C: ", StringComparison.Ordinal))
                 {
@@ -433,7 +433,7 @@ public sealed class SmtpProtocolSender : IProtocolSender
                 if (line.StartsWith("S: ", StringComparison.Ordinal) &&
                     !line.StartsWith("S: 334", StringComparison.Ordinal))
                 {
-                    beim = false;
+                    imAuth = false;
                 }
             }
 

@@ -37,7 +37,7 @@ public static class UpdateCheck
         // passed. A failed verification and a null manifest both give Unknown.
         if (!ManifestSigner.TryVerify(
                 manifestToken.Trim(),
-                publicKeyPem ?? "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEktMnxrjPIAFHazb+m24rlw6fCKP1\nMuqE6jQjXVCDHaHsWQrybTIzW07h3vPWd0Zl4cxG73TK79i53bwYWH+E8A==\n-----END PUBLIC KEY-----",
+                publicKeyPem ?? UpdatePublicKey.Pem,
                 out ReleaseManifest? manifest)
             || manifest is null)
         {
@@ -115,11 +115,11 @@ public static class UpdateCheck
         }
 
         // „app-v1.2026.719.1200" oder „WinterdienstApp-1.2026.…"
-        int nachBinde = name.LastIndexOf('-');
+        int bindestrich = name.LastIndexOf('-');
         // Only the text after the last hyphen is kept, without a leading 'v'.
-        if (nachBinde >= 0)
+        if (bindestrich >= 0)
         {
-            name = name[(nachBinde + 1)..].TrimStart('v');
+            name = name[(bindestrich + 1)..].TrimStart('v');
         }
 
         string[] teile = name.Split('.');

@@ -28,7 +28,7 @@ public sealed class VaultTests : IDisposable
     {
         public byte[] Protect(byte[] plain) => plain.Select(b => (byte)(b ^ 0x5A)).ToArray();
 
-        public byte[] Unprotect(byte[] sealed_) => Protect(sealed_);
+        public byte[] Unprotect(byte[] ciphertext) => Protect(ciphertext);
     }
 
     [Fact]
