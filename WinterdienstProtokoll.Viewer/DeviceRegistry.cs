@@ -48,8 +48,8 @@ public static class DeviceRegistry
         inhalt.AppendLine();
         // Entries are sorted by name so the file is easy to read. Keys stay unique because they
         // are dictionary keys.
-        foreach (var (schluessel2, name2) in geraete.OrderBy(e => e.Value, StringComparer.OrdinalIgnoreCase))
-            inhalt.Append(name2).Append('=').AppendLine(schluessel2);
+        foreach (var (eintragSchluessel, eintragName) in geraete.OrderBy(e => e.Value, StringComparer.OrdinalIgnoreCase))
+            inhalt.Append(eintragName).Append('=').AppendLine(eintragSchluessel);
 
         // The whole file is rewritten each time, so hand edits survive only as far as Lies could
         // parse them.

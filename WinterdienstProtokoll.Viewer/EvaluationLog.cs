@@ -44,7 +44,7 @@ public static class EvaluationLog
         {
             nummer.ToString(CultureInfo.InvariantCulture),
             DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm", Deutsch),
-            Sauber(Environment.UserName!),
+            Sauber(Environment.UserName),
             Sauber(Environment.MachineName),
             anlass.Buchstabe,
             Sauber(anlass.Text),

@@ -22,8 +22,8 @@ public partial class MainWindow : Window
     private static readonly TimeSpan Taktluecke = TimeSpan.FromSeconds(30);
     private static readonly string KartenDatei = Path.Combine(Path.GetTempPath(), $"streckenprotokoll-karte-{Environment.ProcessId}.html");
 
-    private const string GruenerLaber = "#1B7F3B";
-    private const string RoterLaber = "#B26A00";
+    private const string Gutfarbe = "#1B7F3B";
+    private const string Warnfarbe = "#B26A00";
 
     public MainWindow()
     {
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         // „Öffnen mit …" und Doppelklick im Explorer übergeben den Pfad als Argument.
         var argumente = Environment.GetCommandLineArgs();
         // Only the first argument is used, and only if it names an existing file.
-        if (argumente.Length > 1 && System.IO.File.Exists(argumente[1]))
+        if (argumente.Length > 1 && File.Exists(argumente[1]))
         {
             // Opening waits for Loaded, so the dialogs and the map get a fully built window as
             // their owner.
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         }
     }
 
-    protected override void OnSourceInitialized(System.EventArgs e)
+    protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
         // The window handle exists only from this point on, so the title bar can be coloured here
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this,
                 $"Aus diesem Protokoll ließ sich keine brauchbare Linie gewinnen. " +
-                $"Punkte mit einer Ortungsgenauigkeit schlechter als {25d:0} m " +
+                $"Punkte mit einer Ortungsgenauigkeit schlechter als {RouteGeometry.MaxAccuracyMeters:0} m " +
                 $"bleiben außen vor — für eine Führungslinie taugen sie nicht.",
                 "Als Strecke speichern", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
         };
 
         eintraege.Add(new Eintrag("Fahrzeug", Text(p.Vehicle),
-            p.Vehicle.Length > 0 ? "#111111" : RoterLaber));
+            p.Vehicle.Length > 0 ? "#111111" : Warnfarbe));
 
         eintraege.Add(new Eintrag("Beginn", Moment(p.FirstEntry)));
         eintraege.Add(new Eintrag("Ende", Moment(p.LastEntry)));
@@ -392,9 +392,9 @@ public partial class MainWindow : Window
         // nicht am Freitext.
         var (symbol, farbe) = befund.Weight switch
         {
-            FindingWeight.Good  => ("✓", GruenerLaber),
+            FindingWeight.Good  => ("✓", Gutfarbe),
             FindingWeight.Bad   => ("✕", "#B3261E"),
-            _                   => ("!", RoterLaber),
+            _                   => ("!", Warnfarbe),
         };
 
         return new Befund(symbol, befund.Text, farbe);
@@ -428,8 +428,8 @@ public partial class MainWindow : Window
             // This runs before the skip below because a measure row is not a waypoint and would
             // otherwise never set the flag. The flag stays set until the next waypoint or
             // standstill-closing row consumes it.
-            if (!zeile.IsWaypoint && Measures.FromLabel(zeile.Measure) is { } munter &&
-                Measures.MayPauseWaypoints(munter))
+            if (!zeile.IsWaypoint && Measures.FromLabel(zeile.Measure) is { } massnahme &&
+                Measures.MayPauseWaypoints(massnahme))
             {
                 wechsel = true;
             }
@@ -460,10 +460,10 @@ public partial class MainWindow : Window
         }
 
         ergebnis.Add(luecken == 0
-            ? new Befund("✓", "Keine Lücke im Zehn-Sekunden-Takt.", GruenerLaber)
+            ? new Befund("✓", "Keine Lücke im Zehn-Sekunden-Takt.", Gutfarbe)
             : new Befund("!", $"{(luecken == 1 ? "1 Lücke im Takt" : $"{luecken} Lücken im Takt")}, " +
                               $"längste {Dauer(laengsteLuecke)}. Ortung ausgefallen oder Aufzeichnung unterbrochen.",
-                         RoterLaber));
+                         Warnfarbe));
 
         // ------------------------------------------------------------------
         // Zusammengefasste Standzeiten
@@ -480,7 +480,7 @@ public partial class MainWindow : Window
             ergebnis.Add(new Befund("✓",
                 $"{stillstaende.Count} Standzeit{(stillstaende.Count == 1 ? "" : "en")} " +
                 $"zusammengefasst, {takte} Takt{(takte == 1 ? "" : "e")}. Beginn und Ende stehen im " +
-                $"Verlauf; der Takt hat dabei nicht ausgesetzt.", GruenerLaber));
+                $"Verlauf; der Takt hat dabei nicht ausgesetzt.", Gutfarbe));
         }
 
         // ------------------------------------------------------------------
@@ -498,10 +498,10 @@ public partial class MainWindow : Window
             var schlechte = genauigkeiten.Count(g => g > 50);
 
             ergebnis.Add(mittel <= 25
-                ? new Befund("✓", "Ortung im Mittel auf " + mittel.ToString("0", Deutsch) + " m genau.", GruenerLaber)
+                ? new Befund("✓", "Ortung im Mittel auf " + mittel.ToString("0", Deutsch) + " m genau.", Gutfarbe)
                 : new Befund("!", "Ortung im Mittel nur auf " + mittel.ToString("0", Deutsch) + " m genau" +
                                   (schlechte > 0 ? $", {schlechte} Punkt{(schlechte == 1 ? "" : "e")} " +
-                                      "schlechter als 50 m." : "."), RoterLaber));
+                                      "schlechter als 50 m." : "."), Warnfarbe));
         }
 
         // ------------------------------------------------------------------
@@ -516,9 +516,9 @@ public partial class MainWindow : Window
         if (p.Measures.Count == 0) fehlend.Add("Art der Maßnahme");
 
         ergebnis.Add(fehlend.Count == 0
-            ? new Befund("✓", "Alle rechtlich geforderten Angaben sind vorhanden.", GruenerLaber)
+            ? new Befund("✓", "Alle rechtlich geforderten Angaben sind vorhanden.", Gutfarbe)
             : new Befund("!", "Es fehlt: " + string.Join(", ", fehlend) +
-                              ". Vermutlich ein Protokoll aus einer älteren Fassung der App.", RoterLaber));
+                              ". Vermutlich ein Protokoll aus einer älteren Fassung der App.", Warnfarbe));
 
         // ------------------------------------------------------------------
         // Streugut — wurde gestreut, muss sichtbar sein, womit.
@@ -526,8 +526,8 @@ public partial class MainWindow : Window
         if (p.Measures.Any(m => m.Contains("Streuen", StringComparison.OrdinalIgnoreCase)))
         {
             ergebnis.Add(p.Grit.Count > 0
-                ? new Befund("✓", "Streugut angegeben: " + string.Join(", ", p.Grit) + ".", GruenerLaber)
-                : new Befund("!", "Es wurde gestreut, aber kein Streugut angegeben.", RoterLaber));
+                ? new Befund("✓", "Streugut angegeben: " + string.Join(", ", p.Grit) + ".", Gutfarbe)
+                : new Befund("!", "Es wurde gestreut, aber kein Streugut angegeben.", Warnfarbe));
         }
 
         // ------------------------------------------------------------------
@@ -540,10 +540,10 @@ public partial class MainWindow : Window
             !e.Text.StartsWith("Streugut", StringComparison.Ordinal));
 
         ergebnis.Add(vorkommnisse == 0
-            ? new Befund("✓", "Keine besonderen Vorkommnisse vermerkt.", GruenerLaber)
+            ? new Befund("✓", "Keine besonderen Vorkommnisse vermerkt.", Gutfarbe)
             : new Befund("!", vorkommnisse == 1
                 ? "1 besonderes Vorkommnis — im Verlauf unten nachlesen."
-                : $"{vorkommnisse} besondere Vorkommnisse — im Verlauf unten nachlesen.", RoterLaber));
+                : $"{vorkommnisse} besondere Vorkommnisse — im Verlauf unten nachlesen.", Warnfarbe));
 
         return ergebnis;
     }
@@ -561,12 +561,12 @@ public partial class MainWindow : Window
     /// <summary>Ordnet einem Verlaufstext den passenden Akzentton zu.</summary>
     private static string FarbeFuerEreignis(string text)
     {
-        if (text.StartsWith("Aufzeichnung begonnen", StringComparison.Ordinal)) return "#1B7F3B";
+        if (text.StartsWith("Aufzeichnung begonnen", StringComparison.Ordinal)) return Gutfarbe;
         if (text.StartsWith("Aufzeichnung beendet", StringComparison.Ordinal)) return "#C62828";
         if (text.StartsWith("Maßnahme gewechselt", StringComparison.Ordinal)) return "#16233F";
         if (text.StartsWith("Witterung", StringComparison.Ordinal) ||
             text.StartsWith("Streugut", StringComparison.Ordinal)) return "#8A8F98";
-        return "#B26A00";
+        return Warnfarbe;
     }
 
     // ------------------------------------------------------------------
