@@ -20,7 +20,7 @@ public static class SignatureFindings
     /// Returns Good only for a valid signature from a named device. Tampered is always Bad, and
     /// every other verdict is a Warning, including verdicts this switch does not list.
     /// </summary>
-    public static SignatureFinding Describe(SignatureCheck check, string deviceName)
+    public static SignatureFinding Describe(SignatureCheck check, string? deviceName)
     {
         // Only the check is null-guarded. A valid signature with a null or blank device name lands
         // in the warning arm before deviceName.Trim() is reached.

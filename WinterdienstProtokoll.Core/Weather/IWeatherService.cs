@@ -12,5 +12,5 @@ public interface IWeatherService
     /// Fetches the weather for the current protocol site; HasLocation tells whether there is a site
     /// to query.
     /// </summary>
-    Task<WeatherSnapshot> GetAsync(CancellationToken cancellationToken = default);
+    Task<WeatherSnapshot?> GetAsync(CancellationToken cancellationToken = default);
 }
