@@ -196,7 +196,7 @@ public sealed record ProtocolSummary
     static void AddGrit(List<string> target, ProtocolRow row)
     {
         string kind = row.GritType;
-        // Both an empty grit type and the literal "kein Streugut" mean nothing was spread, so
+        // Both an empty grit type and GritTypes.None ("kein Streugut") mean nothing was spread, so
         // neither enters the list.
         if (kind.Length == 0 || kind == GritTypes.None)
         {

@@ -70,7 +70,7 @@ public static class RecordingValidator
 
         if (Measures.Spreads(context.Measure))
         {
-            // Compares against the same literal RecordingSession uses as its default grit.
+            // GritTypes.None is also the default grit RecordingSession starts with.
             if (string.IsNullOrWhiteSpace(context.GritType) || context.GritType == GritTypes.None)
             {
                 return "Beim Streuen muss das Streugut angegeben werden.";
